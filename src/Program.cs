@@ -12,8 +12,7 @@ namespace FaColCli
     {
         static void Main(string[] args)
         {
-            // Only two arguments are checked here, even though args[2] is read right below.
-            if (args == null || args.Count() < 2) throw new ArgumentException("No se han recibido los parámetros necesarios.");
+            if (args == null || args.Count() < 3) throw new ArgumentException("No se han recibido los parámetros necesarios.");
 
             string operacion = args[0];
 
