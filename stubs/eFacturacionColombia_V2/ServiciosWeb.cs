@@ -88,7 +88,8 @@ namespace eFacturacionColombia_V2.ServiciosWeb
         /// </summary>
         public NumberRangeResponseList ObtenerRangosNumeracion(string nit, string softwareId)
         {
-            AbrirAlmacen();
+            AbrirCertificado();
+            Func<string, DateTime> fecha = texto => DateTime.ParseExact(texto, "yyyy-MM-dd", CultureInfo.InvariantCulture);
 
             NumberRangeResponse[] rangos = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "RangosNumeracion.txt"))
                 .Select(linea => linea.Split('|'))
@@ -96,13 +97,13 @@ namespace eFacturacionColombia_V2.ServiciosWeb
                 .Select(campos => new NumberRangeResponse
                 {
                     ResolutionNumber = campos[2],
-                    ResolutionDate = DateTime.ParseExact(campos[3], "yyyy-MM-dd", CultureInfo.InvariantCulture),
+                    ResolutionDate = fecha(campos[3]),
                     Prefix = campos[4],
                     FromNumber = long.Parse(campos[5], CultureInfo.InvariantCulture),
                     ToNumber = long.Parse(campos[6], CultureInfo.InvariantCulture),
                     TechnicalKey = campos[7],
-                    ValidDateFrom = DateTime.ParseExact(campos[8], "yyyy-MM-dd", CultureInfo.InvariantCulture),
-                    ValidDateTo = DateTime.ParseExact(campos[9], "yyyy-MM-dd", CultureInfo.InvariantCulture)
+                    ValidDateFrom = fecha(campos[8]),
+                    ValidDateTo = fecha(campos[9])
                 })
                 .ToArray();
 
@@ -113,12 +114,20 @@ namespace eFacturacionColombia_V2.ServiciosWeb
         }
 
         /// <summary>
-        /// Opens the certificate with its password, as every call to the service does (a wrong
-        /// password throws), and returns this environment's store folder.
+        /// Opens the certificate with its password, as every call to the service does first (a
+        /// wrong password throws).
+        /// </summary>
+        private void AbrirCertificado()
+        {
+            X509CertificateLoader.LoadPkcs12FromFile(RutaCertificado, ClaveCertificado).Dispose();
+        }
+
+        /// <summary>
+        /// Opens the certificate, then returns this environment's store folder.
         /// </summary>
         private string AbrirAlmacen()
         {
-            X509CertificateLoader.LoadPkcs12FromFile(RutaCertificado, ClaveCertificado).Dispose();
+            AbrirCertificado();
 
             string almacen = Path.Combine(Path.GetTempPath(), "dian", Ambiente.ToString());
             Directory.CreateDirectory(almacen);
