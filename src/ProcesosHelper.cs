@@ -71,8 +71,7 @@ namespace FaColCli
             // Forces TLS 1.2 for the whole process before the request. This runs on every call,
             // because .NET Framework 4.6.1 does not otherwise enable it by default.
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-            var respuesta = servicio.EnviarSetPruebas(lstFiles, idSetPruebas);
-            return respuesta;
+            return servicio.EnviarSetPruebas(lstFiles, idSetPruebas);
         }
 
         /// <summary>
@@ -89,8 +88,7 @@ namespace FaColCli
             byte[] fileBytes = File.ReadAllBytes(rutaXmlFirmado);
 
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-            var respuesta = servicio.EnviarDocumento(fileBytes);
-            return respuesta;
+            return servicio.EnviarDocumento(fileBytes);
         }
 
         /// <summary>
@@ -104,8 +102,7 @@ namespace FaColCli
             servicio.ClaveCertificado = claveCertificado;
 
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-            var respuesta = servicio.ConsultarDocumento(uuid);
-            return respuesta;
+            return servicio.ConsultarDocumento(uuid);
         }
 
         /// <summary>
@@ -119,8 +116,7 @@ namespace FaColCli
             servicio.ClaveCertificado = claveCertificado;
 
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-            var respuesta = servicio.ConsultarDocumento(uuid);
-            return respuesta;
+            return servicio.ConsultarDocumento(uuid);
         }
 
         /// <summary>
@@ -135,8 +131,7 @@ namespace FaColCli
             servicio.ClaveCertificado = claveCertificado;
 
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-            var respuesta = servicio.ObtenerRangosNumeracion(nit, identificadorSoftware);
-            return respuesta;
+            return servicio.ObtenerRangosNumeracion(nit, identificadorSoftware);
         }
     }
 }
